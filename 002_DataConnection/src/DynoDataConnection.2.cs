@@ -1368,41 +1368,4 @@ namespace DataConnection
         }
 
     }
-
-    // this struct should be populated with data that properly represent the dyno results.
-    public struct OneProcessedSample
-    {
-        public double roller1RPM;       // rpm read from optical encoder1
-        public double roller2RPM;       // rpm read from optical encoder2
-        public double instantRoller1RPM;       // instant rpm read from optical encoder
-        public double instantRoller2RPM;       // instant rpm read from optical encoder
-        public float gearRatio;        // calculated from Engine RPM and Roller RPM
-        public double wheelHP;
-        public double wheelTorque;
-        public double wheelHP1;
-        public double wheelTorque1;
-        public double wheelHP2;
-        public double wheelTorque2;
-        public double EGT;
-        public double engineRPM;
-        public double instantEngineRPM;
-        public double timeStamp;
-        public double aux1;
-        public double aux2;
-        public double aux3;
-    };
-
-    public delegate void DynoDataReceivedEventHandler(DynoDataConnection s, OnDataReceivedEventArgs e);
-    public delegate void DynoConnectionChangedEventHandler(DynoDataConnection s, OnDynoConnectionChangeEventArgs e);
-
-    public class OnDataReceivedEventArgs : EventArgs
-    {
-        public OneProcessedSample processedDynoSample { get; set; }
-        public OneProcessedSample averagedDynoSample { get; set; }
-    }
-
-    public class OnDynoConnectionChangeEventArgs : EventArgs
-    {
-        public Boolean dynoConnected { get; set; }
-    }
 }
