@@ -1229,8 +1229,8 @@ namespace DataConnection
             dataString = dataStringPart1 + dataString;
             val = dataString.Split('\n');
 
-            // Skips the last split element. Text after the final newline is discarded because
-            // dataStringPart1 is cleared below instead of keeping it.
+            // Skips the last split element: the text after the final newline is kept below for the
+            // next read.
             for (int i = 0; i < val.Length - 1; i++)
             {
                 if (processSerialPort == true)
@@ -1252,11 +1252,12 @@ namespace DataConnection
                 brakeAndSensorsInitialized = true;
             }
             CalculateDataSetFrequency(val.Length - 1);
-            dataStringPart1 = "";
+            dataStringPart1 = val[val.Length - 1];
         }
 
         public void DebugWriteLine(string s)
         {
+            debugWriter?.WriteLine(s);
         }
 
         private void CalculateDataSetFrequency(int numOfDataSetsSinceLastTime)

@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    // J1: find the board among the PnP devices, open its port, follow plug-in and unplug.
+    public class ConnectionTests : DynoTest
+    {
+        [Fact]
+        public void ListedBoardIsOpenedAndGetsTheToothDivider()
+        {
+            Default.pulseDivider = 3;
+            Connect();
+            Assert.True(dyno.dynoConnectionEstablished);
+            Device.Assert(() => board.Received == "Divider:3");
+        }
+
+        [Fact]
+        public void BoardPluggedInAndOutIsFollowed()
+        {
+            Connect(false);
+            Assert.False(dyno.dynoConnectionEstablished);
+            List<bool> changes = new List<bool>();
+            dyno.OnDataConnectionChange += (sender, e) => { lock (changes) changes.Add(e.dynoConnected); };
+
+            board.Plug(true);
+            Device.Assert(() => { lock (changes) return changes.Count == 1; });
+            Assert.True(changes[0]);
+            Device.Assert(() => board.Received == "Divider:1");
+
+            board.Plug(false);
+            Device.Assert(() => { lock (changes) return changes.Count == 2; });
+            Assert.False(changes[1]);
+            Assert.False(dyno.dynoConnectionEstablished);
+            dyno.ProgramBrake(50, 50);      // J3: commands are dropped while not connected
+            Thread.Sleep(200);
+            Assert.Equal("Divider:1", board.Received);
+        }
+    }
+}
