@@ -61,6 +61,7 @@ namespace System.IO.Ports
                 throw new InvalidOperationException("The port is closed.");
             byte[] bytes = Encoding.ASCII.GetBytes(text);
             output.Write(bytes, 0, bytes.Length);
+            output.Flush();     // Mono keeps a write of under 8 bytes in its buffer
         }
 
         public string ReadExisting()

@@ -18,6 +18,12 @@ namespace Tests
         private readonly StringBuilder received = new StringBuilder();
         public readonly string Port = "COM" + Interlocked.Increment(ref nextPort);
 
+        /// <summary>
+        /// When set, each command ended by a CR gets its reply, a CR pair and the prompt, as an
+        /// ELM327 adapter answers.
+        /// </summary>
+        public Func<string, string> Answer;
+
         public Device()
         {
             File.Delete(Port);
@@ -28,10 +34,16 @@ namespace Tests
             new Thread(() =>
             {
                 byte[] buffer = new byte[1024];
+                string command = "";
                 int count;
                 while ((count = socat.StandardOutput.BaseStream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    string text = Encoding.ASCII.GetString(buffer, 0, count);
                     lock (received)
-                        received.Append(Encoding.ASCII.GetString(buffer, 0, count));
+                        received.Append(text);
+                    for (command += text; Answer != null && command.Contains('\r'); command = command.Substring(command.IndexOf('\r') + 1))
+                        Send(Answer(command.Substring(0, command.IndexOf('\r')).Trim()) + "\r\r>");
+                }
             }) { IsBackground = true }.Start();
             Assert(() => File.Exists(Port));
         }

@@ -55,8 +55,8 @@ namespace Tests
         {
             dyno?.CloseDynoDataConnection();
             dyno?.serialPort1.Close();
+            base.Dispose();     // before the unplug, so that no OBD watcher finds a port set
             board.Dispose();
-            base.Dispose();
         }
     }
 }
