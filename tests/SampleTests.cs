@@ -99,6 +99,18 @@ namespace Tests
         }
 
         [Fact]
+        public void InertiaDynoSkipsPacketsWithoutANewPulse()
+        {
+            Default.dynoType = "InertiaDyno";
+            string[] lines = Drum(45, 20, 15);
+            var samples = Parse(lines);
+            Assert.Equal(45, samples.Count);
+            Assert.All(samples.Skip(40), s => Assert.Equal(2.0, s.wheelTorque, 2));
+            Default.dynoType = "BrakeDynoWLoadCell";
+            Assert.Single(Parse(lines[21]));
+        }
+
+        [Fact]
         public void RPMSpikeIsHeldUntilReadingsSettleOrReturn()
         {
             string line = "1.20:1:{0}:5:0:0:0:250:0:0:0:0";

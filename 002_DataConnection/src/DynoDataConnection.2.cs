@@ -1117,10 +1117,9 @@ namespace DataConnection
                     averageLoadCellReading2 = loadCellReadings2.Average(x => x);
 
 
-                    // The comparison string "Inertia" differs from the "InertiaDyno" used
-                    // elsewhere, so this condition is true for the configured types and every
-                    // packet is processed.
-                    if ((dynoType != "Inertia") || (polledRawDynoSample.numberOfDynoPulses > 0) || (polledRawDynoSample.dynoPulseT == 0))
+                    // An inertia dyno skips packets that carry no new pulse (a repeat of the last
+                    // period), so that its acceleration windows hold only fresh periods.
+                    if ((dynoType != "InertiaDyno") || (polledRawDynoSample.numberOfDynoPulses > 0) || (polledRawDynoSample.dynoPulseT == 0))
                     { ProcessSample(polledRawDynoSample); }
                 }
             }
