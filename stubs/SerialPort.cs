@@ -33,7 +33,7 @@ namespace System.IO.Ports
         }
 
         /// <summary>
-        /// Reading and writing use separate unbuffered streams, so neither waits for the other.
+        /// Reading and writing use separate streams, so neither waits for the other.
         /// </summary>
         public void Open()
         {
