@@ -55,7 +55,7 @@ namespace Tests
         [Fact]
         public void GearRatioFollowsOBDEngineRPM()
         {
-            Default.obdPort = "";
+            Default.obdPort = "";       // watchers of earlier OBD tests answer the plug-in: no port for them
             Connect();
             Default.obdPort = adapter.Port;
             Default.autoSetGearRatio = true;
