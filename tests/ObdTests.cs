@@ -55,15 +55,13 @@ namespace Tests
         [Fact]
         public void GearRatioFollowsOBDEngineRPM()
         {
-            Default.obdPort = "";       // watchers of earlier OBD tests answer the plug-in: no port for them
-            Connect();
-            Default.obdPort = adapter.Port;
+            Connect(false);     // no board plugged in: watchers of earlier OBD tests would answer it on the adapter's port
             Default.autoSetGearRatio = true;
             Default.engineRPMSource = "OBD2";
             Assert.True(obd.startOBD(p => { }));
             obd.StartOBDLoop();
             Device.Assert(() => obd.engineRPM == 1726);
-            Assert.Equal(1726f / 300, Send(SampleTests.LineA, 1).processedDynoSample.gearRatio, 4);
+            Assert.Equal(1726f / 300, Parse(SampleTests.LineA.Trim())[0].gearRatio, 4);
         }
 
         [Fact]
