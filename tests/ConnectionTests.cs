@@ -36,6 +36,10 @@ namespace Tests
             dyno.ProgramBrake(50, 50);      // J3: commands are dropped while not connected
             Thread.Sleep(200);
             Assert.Equal("Divider:1", board.Received);
+
+            dyno.serialPortParse("1.17" + SampleTests.LineA.Substring(4));
+            board.Plug(true);       // firmware 1.17 takes a divider per line
+            Device.Assert(() => board.Received == "Divider:1Divider1:1Divider2:1");
         }
     }
 }

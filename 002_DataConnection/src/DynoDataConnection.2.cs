@@ -463,7 +463,7 @@ namespace DataConnection
                 // Version 1.17 and later take separate dividers per line. firmwareVersionNumber is
                 // only set once a measurement line has been parsed, so the first setup after
                 // startup uses the single-divider command.
-                if (firmwareVersionNumber < 1.17)
+                if (firmwareVersionNumber < 1.17f)
                 {
                     SetToothDivider(Properties.Settings.Default.pulseDivider);
                 }
