@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -7,10 +9,20 @@ namespace Tests
     // J1: find the board among the PnP devices, open its port, follow plug-in and unplug.
     public class ConnectionTests : DynoTest
     {
+        // The board's USB parent device, listed before it, has no port in its caption.
+        private const string Parent = @"USB\VID_04B4&PID_1234\5&2F1A&0&1" + "\tUSB Composite Device";
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            File.WriteAllLines("pnp-devices.txt", File.ReadAllLines("pnp-devices.txt").Where(l => l != Parent));
+        }
+
         [Fact]
         public void ListedBoardIsOpenedAndGetsTheToothDivider()
         {
             Default.pulseDivider = 3;
+            File.AppendAllLines("pnp-devices.txt", new[] { Parent });
             Connect();
             Assert.True(dyno.dynoConnectionEstablished);
             Device.Assert(() => board.Received == "Divider:3");

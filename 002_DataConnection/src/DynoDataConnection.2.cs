@@ -1325,7 +1325,9 @@ namespace DataConnection
                             if (captionObj != null)
                             {
                                 usbString = item.Path.ToString();
-                                if (usbString.Contains("VID_04B4&PID_1234"))
+                                // A matching device with no "(COM" in its caption, such as the
+                                // board's USB parent, is passed over.
+                                if (usbString.Contains("VID_04B4&PID_1234") && captionObj.ToString().Contains("(COM"))
                                 {
                                     usbString = captionObj.ToString();
                                     // Takes the port name from the text after the last "(COM" in
