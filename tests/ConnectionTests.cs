@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Tests
@@ -52,6 +54,32 @@ namespace Tests
             dyno.serialPortParse("1.17" + SampleTests.LineA.Substring(4));
             board.Plug(true);       // firmware 1.17 takes a divider per line
             Device.Assert(() => board.Received == "Divider:1Divider1:1Divider2:1");
+        }
+
+        [Fact]
+        public void BoardWhosePortFailsToOpenIsTriedAgainOnTheNextArrival()
+        {
+            Connect(false);
+            List<bool> changes = new List<bool>();
+            dyno.OnDataConnectionChange += (sender, e) => { lock (changes) changes.Add(e.dynoConnected); };
+            File.Move(board.Port, board.Port + ".away");
+            board.Plug(true);
+            for (int i = 0; i < 2; i++)     // each failed open shows a message box
+            {
+                Device.Assert(() => Application.OpenForms.Count > 0);
+                Form box = Application.OpenForms[0];
+                box.Invoke((Action)box.Close);
+                Device.Assert(() => Application.OpenForms.Count == 0);
+            }
+            Device.Assert(() => { lock (changes) return changes.Count == 1; });
+            Assert.False(changes[0]);
+            Assert.False(dyno.dynoConnectionEstablished);
+
+            File.Move(board.Port + ".away", board.Port);
+            File.AppendAllLines("pnp-devices.txt", new[] { Parent });
+            Device.Assert(() => { lock (changes) return changes.Count == 2; });
+            Assert.True(changes[1]);
+            Device.Assert(() => board.Received == "Divider:1");
         }
     }
 }

@@ -406,8 +406,8 @@ namespace DataConnection
 
         /// <summary>
         /// Looks up the board by USB VID/PID. Afterwards it watches device arrival (EventType 2)
-        /// when the board is absent, or device removal (EventType 3) when it is present, and is
-        /// rerun on each such event.
+        /// when the board is absent or its port fails to open, or device removal (EventType 3)
+        /// when its port is open, and is rerun on each such event.
         /// </summary>
         private void comPortSetup()
         {
@@ -475,11 +475,11 @@ namespace DataConnection
 
                 if (OnDataConnectionChange != null)
                 {
-                    dynoConnectionArgs.dynoConnected = true;
+                    dynoConnectionArgs.dynoConnected = dynoConnectionEstablished;
                     if (OnDataConnectionChange != null) { OnDataConnectionChange(this, dynoConnectionArgs); }
                 }
 
-                serialPortQuery = new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 3");
+                serialPortQuery = new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = " + (dynoConnectionEstablished ? "3" : "2"));
             }
             serialPortWatcher.Stop();
             serialPortWatcher.Query = serialPortQuery;
