@@ -8,12 +8,13 @@ namespace Tests
     public class ObdTests : DynoTest
     {
         private readonly Device adapter = new Device();
+        private string coolant = "5A";
 
         public ObdTests()
         {
-            // 0x1AF8 quarter revolutions is 1726 rpm, 0x50 is 80 km/h, 0x5A is 50 °C.
+            // 0x1AF8 quarter revolutions is 1726 rpm, 0x50 is 80 km/h, 0x5A is 50 °C, 0x1E is -10 °C.
             adapter.Answer = c => c == "ATZ" || c == "ATI" ? "ELM327 v1.5" : c.StartsWith("AT") ? "OK"
-                : c == "010C" ? "410C1AF8" : c == "010D" ? "410D50" : c == "0105" ? "41055A" : "NO DATA";
+                : c == "010C" ? "410C1AF8" : c == "010D" ? "410D50" : c == "0105" ? "4105" + coolant : "NO DATA";
             Default.obdPort = adapter.Port;
         }
 
@@ -35,7 +36,9 @@ namespace Tests
             Assert.Equal(adapter.Port, obd.serialPortName());
             Assert.Equal(1726u, obd.RPM());
             Assert.Equal(80u, obd.Speed());
-            Assert.Equal(50u, obd.EngineTemperature());
+            Assert.Equal(50, obd.EngineTemperature());
+            coolant = "1E";
+            Assert.Equal(-10, obd.EngineTemperature());
 
             uint loopRPM = 0;
             obd.onOBDDataReceived += (sender, e) => loopRPM = e.RPM;

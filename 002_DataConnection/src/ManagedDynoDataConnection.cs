@@ -368,7 +368,7 @@ namespace DataConnection
             return result;
         }
 
-        public uint EngineTemperature()
+        public int EngineTemperature()
         {
 
             uint result = 0;
@@ -376,8 +376,8 @@ namespace DataConnection
             if (!Query(engineTemperatureString, ref result))
             { return 0; }
 
-            // The coolant PID is offset by 40, so a raw 0x5A (90) reads as 50.
-            return result - 40;
+            // The coolant PID is offset by 40, so a raw 0x5A (90) reads as 50 and 0x1E (30) as -10.
+            return (int)result - 40;
         }
 
 
