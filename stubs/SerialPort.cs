@@ -22,7 +22,19 @@ namespace System.IO.Ports
 
         public event SerialDataReceivedEventHandler DataReceived;
 
-        public string PortName { get; set; } = "COM1";
+        private string portName = "COM1";
+
+        public string PortName
+        {
+            get { return portName; }
+            set
+            {
+                if (IsOpen)
+                    throw new InvalidOperationException("The port is already open.");
+                portName = value;
+            }
+        }
+
         public int BaudRate { get; set; } = 9600;
         public int ReadTimeout { get; set; } = -1;
         public int WriteTimeout { get; set; } = -1;

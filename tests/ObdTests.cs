@@ -39,6 +39,7 @@ namespace Tests
             Assert.Equal(50, obd.EngineTemperature());
             coolant = "1E";
             Assert.Equal(-10, obd.EngineTemperature());
+            Assert.True(obd.startOBD(p => { }));    // again, while connected
 
             uint loopRPM = 0;
             obd.onOBDDataReceived += (sender, e) => loopRPM = e.RPM;

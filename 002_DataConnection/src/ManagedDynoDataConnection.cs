@@ -183,7 +183,9 @@ namespace DataConnection
         /// </summary>
         bool Connect(String portName, System.Action<int> setProgress)
         {
-            Port.PortName = portName;
+            // Also runs with the port open (a device change, or startOBD again); it keeps its name.
+            if (Port.IsOpen == false)
+                Port.PortName = portName;
             usbPortName = portName;
             Port.BaudRate = 38400;
             Port.WriteTimeout = 1000;
