@@ -446,6 +446,7 @@ namespace DataConnection
                 if (serialPort1.IsOpen == false)
                 {
                     serialPort1.PortName = usbSerialPortName;
+                    previousTimeStamp = DateTime.Now;   // the first data rate counts from here
 
                     try { serialPort1.Open(); }
                     catch (System.SystemException exMessage) { dynoConnectionEstablished = false; MessageBox.Show(exMessage.Message); }
