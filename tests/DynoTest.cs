@@ -54,7 +54,6 @@ namespace Tests
         public override void Dispose()
         {
             dyno?.CloseDynoDataConnection();
-            dyno?.serialPort1.Close();
             base.Dispose();     // before the unplug, so that no OBD watcher finds a port set
             board.Dispose();
         }

@@ -402,6 +402,9 @@ namespace DataConnection
         public void CloseDynoDataConnection()
         {
             serialPortWatcher.Stop();
+            dataSetTimer.Stop();
+            if (serialPort1.IsOpen)
+                try { serialPort1.Close(); } catch { }
         }
 
         /// <summary>
