@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -17,14 +16,14 @@ namespace Tests
         public override void Dispose()
         {
             base.Dispose();
-            File.WriteAllLines("pnp-devices.txt", File.ReadAllLines("pnp-devices.txt").Where(l => l != Parent));
+            Device.List(Parent, false);
         }
 
         [Fact]
         public void ListedBoardIsOpenedAndGetsTheToothDivider()
         {
             Default.pulseDivider = 3;
-            File.AppendAllLines("pnp-devices.txt", new[] { Parent });
+            Device.List(Parent, true);
             Connect();
             Assert.True(dyno.dynoConnectionEstablished);
             Device.Assert(() => board.Received == "Divider:3");
@@ -76,7 +75,7 @@ namespace Tests
             Assert.False(dyno.dynoConnectionEstablished);
 
             File.Move(board.Port + ".away", board.Port);
-            File.AppendAllLines("pnp-devices.txt", new[] { Parent });
+            Device.List(Parent, true);
             Device.Assert(() => { lock (changes) return changes.Count == 2; });
             Assert.True(changes[1]);
             Device.Assert(() => board.Received == "Divider:1");

@@ -65,7 +65,14 @@ namespace Tests
         /// </summary>
         public void Plug(bool listed)
         {
-            string line = @"USB\VID_04B4&PID_1234\" + Port + "\tIxvaTor USB Serial (" + Port + ")";
+            List(@"USB\VID_04B4&PID_1234\" + Port + "\tIxvaTor USB Serial (" + Port + ")", listed);
+        }
+
+        /// <summary>
+        /// Adds the device line at the end of pnp-devices.txt, or takes it out, in one replace.
+        /// </summary>
+        public static void List(string line, bool listed)
+        {
             string[] lines = File.Exists("pnp-devices.txt") ? File.ReadAllLines("pnp-devices.txt") : new string[0];
             lines = lines.Where(l => l != line).Concat(listed ? new[] { line } : new string[0]).ToArray();
             File.WriteAllLines("pnp-devices.tmp", lines);
