@@ -242,15 +242,15 @@ namespace DataConnection
         {
             brakeVal1 = brakeValue1;
             brakeVal2 = brakeValue2;
-            if (SensorAndBrakeConfig.BrakeTypeAttached() == 0)          // PWM
+            if (SensorAndBrakeConfig.BrakeTypeAttached() == SensorAndBrakeConfig.PWM_BRAKE_TYPE)
             {
                 SetPWMDutyCycle(PWM.GetDutyCycle(brakeValue1), PWM.GetDutyCycle(brakeValue2));
             }
-            else if (SensorAndBrakeConfig.BrakeTypeAttached() == 2)     // analog
+            else if (SensorAndBrakeConfig.BrakeTypeAttached() == SensorAndBrakeConfig.ANALOG_BRAKE_TYPE)
             {
                 SetAnalogVoltageOut(AnalogOut.GetDACVal(brakeValue1), AnalogOut.GetDACVal(brakeValue2));
             }
-            else if (SensorAndBrakeConfig.BrakeTypeAttached() == 1)     // stepper
+            else if (SensorAndBrakeConfig.BrakeTypeAttached() == SensorAndBrakeConfig.STEPPER_BRAKE_TYPE)
             {
                 RunStepperToAbsPos(Stepper.getAbsolutePos(brakeValue1));
             }
