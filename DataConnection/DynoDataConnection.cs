@@ -558,7 +558,7 @@ namespace DataConnection
             }
             b = Properties.Settings.Default.minSensorAux1 - (m * Properties.Settings.Default.minVoltAux1);
             // The Xcoordinate is in volt
-            double acquiredVoltaux1 = ((double)(s.aux1) / 1e6) * (((resistor1 + resistor2) / (resistor2)));
+            double acquiredVoltaux1 = (s.aux1 / 1e6) * (((resistor1 + resistor2) / (resistor2)));
             ps.aux1 = (acquiredVoltaux1 * m) + b;
             // EGT is divided by 100 here.
             ps.EGT = (double)s.EGT / 100; 
@@ -574,7 +574,7 @@ namespace DataConnection
             }
             b = Properties.Settings.Default.minSensorAux2 - (m * Properties.Settings.Default.minVoltAux2);
             // The Xcoordinate is in volt
-            double acquiredVoltaux2 = ((double)(s.aux2) / 1e6) * (((resistor3 + resistor4) / (resistor3)));
+            double acquiredVoltaux2 = (s.aux2 / 1e6) * (((resistor3 + resistor4) / (resistor3)));
             ps.aux2 = (acquiredVoltaux2 * m) + b;
 
             // Sensors 3
@@ -588,7 +588,7 @@ namespace DataConnection
             }
             b = Properties.Settings.Default.minSensorAux3 - (m * Properties.Settings.Default.minVoltAux3);
             // The Xcoordinates i in volt
-            double acquiredVolt = ((double)(s.aux3) / 1e6) * (((resistor3 + resistor4) / resistor3));
+            double acquiredVolt = (s.aux3 / 1e6) * (((resistor3 + resistor4) / resistor3));
             ps.aux3 = (acquiredVolt * m) + b;
 
             return ps;
@@ -672,11 +672,11 @@ namespace DataConnection
             {
                 // Converts the pulse period, already scaled to seconds per revolution in
                 // serialPortParse, into RPM. A zero period (no pulse or timeout) leaves 0 RPM.
-                dynoRPM = (double)(60 / s.dynoPulseT); // rev per minute
+                dynoRPM = 60 / s.dynoPulseT; // rev per minute
             }
             if (s.dynoPulseT2 != 0)
             {
-                dynoRPM2 = (double)(60 / s.dynoPulseT2);
+                dynoRPM2 = 60 / s.dynoPulseT2;
             }
             OneProcessedSample p = ProcessSensorReadings(s);
 
@@ -743,7 +743,7 @@ namespace DataConnection
                 }
                 else
                 {
-                    gearRatio = (float)(engRPM / rollerRPM);
+                    gearRatio = engRPM / rollerRPM;
                 }
                 p.gearRatio = (float)gearRatio;
             }
@@ -797,11 +797,11 @@ namespace DataConnection
                         if (inertiaDataSet[mid].dynoPulseT == 0)
                             p.roller1RPM = 0;
                         else
-                            p.roller1RPM = (double)(60 / inertiaDataSet[mid].dynoPulseT);
+                            p.roller1RPM = 60 / inertiaDataSet[mid].dynoPulseT;
                         if (inertiaDataSet[mid].dynoPulseT2 == 0)
                             p.roller2RPM = 0;
                         else
-                            p.roller2RPM = (double)(60 / inertiaDataSet[mid].dynoPulseT2);
+                            p.roller2RPM = 60 / inertiaDataSet[mid].dynoPulseT2;
 
                         if (Properties.Settings.Default.rpm1Function == "Load cell1+2 RPM")
                             p.roller2RPM = p.roller1RPM;
@@ -849,7 +849,7 @@ namespace DataConnection
 
                         truePulseT1 = 0;                                                                            //Roller RPM calcs
                         truePulseT2 = 0;
-                        for (int cnt = mydynoRPM - (int)index + 1; cnt <= mydynoRPM + (int)index; cnt++)
+                        for (int cnt = mydynoRPM - index + 1; cnt <= mydynoRPM + index; cnt++)
                         {
                             truePulseT1 += inertiaDataSet[cnt].dynoPulseT;
                             truePulseT2 += inertiaDataSet[cnt].dynoPulseT2;
@@ -865,7 +865,7 @@ namespace DataConnection
 
                         truePulseT1 = 0;
                         truePulseT2 = 0;
-                        for (int cnt = mydynoRPM2 - (int)index + 1; cnt <= mydynoRPM2 + (int)index; cnt++)
+                        for (int cnt = mydynoRPM2 - index + 1; cnt <= mydynoRPM2 + index; cnt++)
                         {
                             truePulseT1 += inertiaDataSet[cnt].dynoPulseT;
                             truePulseT2 += inertiaDataSet[cnt].dynoPulseT2;
@@ -971,7 +971,7 @@ namespace DataConnection
         // The deltaT is the 2 rising edge of the tacho dyno tooth.
         public void serialPortParse(string s)
         {
-            double pulsesPerDynoRev = (double)Properties.Settings.Default.pulsesPerDynoRev;
+            double pulsesPerDynoRev = Properties.Settings.Default.pulsesPerDynoRev;
             double pulsesPerDynoRev2 = Properties.Settings.Default.pulsesPerDynoRev2;     //added to be able to use a second rev sensor
             string[] str = { "" };
             string dynoType = Properties.Settings.Default.dynoType;
@@ -1027,11 +1027,11 @@ namespace DataConnection
                             // From 1.08 on, the counter ticks are scaled by 125/3 ns (24 MHz).
                             // Example: 240000 ticks is 10 ms per pulse, or 0.2 s per revolution at
                             // 20 pulses per revolution.
-                            polledRawDynoSample.dynoPulseT = (double)double.Parse(str[2]) * 125.0 / 3.0 / 1e9 * pulsesPerDynoRev;       // nS based counter 
+                            polledRawDynoSample.dynoPulseT = double.Parse(str[2]) * 125.0 / 3.0 / 1e9 * pulsesPerDynoRev;       // nS based counter 
                         }
                         else
                         {
-                            polledRawDynoSample.dynoPulseT = (double)double.Parse(str[2]) / 1e9 * pulsesPerDynoRev;       // nS based counter 
+                            polledRawDynoSample.dynoPulseT = double.Parse(str[2]) / 1e9 * pulsesPerDynoRev;       // nS based counter 
                             // Older firmware reports pulse counts after the divider, so they are
                             // multiplied back by toothDivider. The ushort cast wraps on overflow.
                             polledRawDynoSample.numberOfDynoPulses = (ushort)(polledRawDynoSample.numberOfDynoPulses * toothDivider);
@@ -1048,17 +1048,17 @@ namespace DataConnection
                     // tenths.
                     if (firmwareVersion == "1.01" || firmwareVersion == "1.02")
                     {
-                        ambientTemperature = (double)(Int16.Parse(str[7]));              //degC
+                        ambientTemperature = Int16.Parse(str[7]);              //degC
                     }
                     else
                     {
-                        ambientTemperature = (double)((double)(Int16.Parse(str[7])) / 10.0);
+                        ambientTemperature = Int16.Parse(str[7]) / 10.0;
                     }
 
                     if (str.Length >= 10)
                     {
-                        ambientHumidity = (double)(UInt32.Parse(str[8])) / 1000.0;
-                        ambientPressure = (double)(UInt32.Parse(str[9])) / 100.0;     //hPa
+                        ambientHumidity = UInt32.Parse(str[8]) / 1000.0;
+                        ambientPressure = UInt32.Parse(str[9]) / 100.0;     //hPa
                     }
                     else
                     {
@@ -1084,7 +1084,7 @@ namespace DataConnection
                         if (dynoPulseT == UInt32.MaxValue)
                             polledRawDynoSample.dynoPulseT2 = 0;
                         else
-                            polledRawDynoSample.dynoPulseT2 = (double)double.Parse(str[12]) * 125.0 / 3.0 / 1e9 * pulsesPerDynoRev2;       // nS based counter 
+                            polledRawDynoSample.dynoPulseT2 = double.Parse(str[12]) * 125.0 / 3.0 / 1e9 * pulsesPerDynoRev2;       // nS based counter 
 
                         polledRawDynoSample.numberOfDynoPulses2 = UInt16.Parse(str[13]);
                         polledRawDynoSample.loadCell2 = Int16.Parse(str[14]);

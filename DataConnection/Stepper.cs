@@ -38,7 +38,7 @@ namespace DataConnection
         {
             //prevent div by 0 exception
             if (totalSteps != 0)
-                return (int)((absPos * 100) / (long)totalSteps);
+                return (int)((absPos * 100) / totalSteps);
             else
                 return 0;
         }
