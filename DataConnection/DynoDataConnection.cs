@@ -602,10 +602,9 @@ namespace DataConnection
         {
             OnDataReceivedEventArgs args = new OnDataReceivedEventArgs();
             OneProcessedSample averagedSample = new OneProcessedSample();
-            uint numOfSamplesToStack = smoothingFactor;
 
             averageDataSet.Add(s);
-            while (averageDataSet.Count > numOfSamplesToStack)
+            while (averageDataSet.Count > smoothingFactor)
             {
                 averageDataSet.RemoveAt(0);
             }
@@ -1129,8 +1128,7 @@ namespace DataConnection
             }
             catch (System.Exception ex)
             {
-                MessageBoxButtons buttonz = MessageBoxButtons.OK;
-                MessageBox.Show(ex.ToString() + " Exception caught.", "Error", buttonz);
+                MessageBox.Show(ex.ToString() + " Exception caught.", "Error", MessageBoxButtons.OK);
             }
         }
 

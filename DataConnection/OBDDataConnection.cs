@@ -62,8 +62,7 @@ namespace DataConnection
         /// </summary>
         void startOBDNoStatus()
         {
-            int v = 0;
-            startOBD((int value) => { v = value; });
+            startOBD((int value) => { });
 
         }
 
@@ -284,7 +283,6 @@ namespace DataConnection
         /// </summary>
         string ReadResponse()
         {
-            bool state = false;
             String returnString = "";
             Stopwatch serialTimeout = new Stopwatch();
             serialTimeout.Start();
@@ -296,9 +294,6 @@ namespace DataConnection
 
 
                 returnString += Port.ReadExisting();
-
-                if (!state)
-                    state = true;
 
                 if (serialTimeout.ElapsedMilliseconds > 3000)
                 {
