@@ -810,8 +810,8 @@ namespace DataConnection
                         if (dynoType == "BrakeDynoWLoadCell" && Properties.Settings.Default.compensateForBrakeMOI == true)
                             CalculateBrakePower(inertiaDataSet[mid], ref p);
 
-                        int mydynoRPM = mid;
-                        int mydynoRPM2 = mid;
+                        int firstWindowMid = mid;
+                        int secondWindowMid = mid;
 
                         double drumOmega = 0;       // Rad/s
                         double drumOmega2 = 0;       // Rad/s
@@ -821,8 +821,8 @@ namespace DataConnection
                         double deltaT = 0;
                         double deltaT2 = 0;
 
-                        double wheelHPFactor = 0;
-                        double wheelHPFactor2 = 0;
+                        double inertiaTorque = 0;
+                        double inertiaTorque2 = 0;
                         double truePulseT1;
                         double truePulseT2;
 
@@ -836,8 +836,8 @@ namespace DataConnection
                         // and 30 and cover samples 1..20 and 21..40. The buffer holds 41 samples
                         // at this point, so index 40 is valid.
                         int index = (int)((inertiaBufferLength - inertiaCutOffBegin) / 2);
-                        mydynoRPM = mid - index;
-                        mydynoRPM2 = mid + index;
+                        firstWindowMid = mid - index;
+                        secondWindowMid = mid + index;
 
 
                         for (int cnt = removeStartPoint + 1; cnt <= removeEndPoint; cnt++)
@@ -848,7 +848,7 @@ namespace DataConnection
 
                         truePulseT1 = 0;                                                                            //Roller RPM calcs
                         truePulseT2 = 0;
-                        for (int cnt = mydynoRPM - index + 1; cnt <= mydynoRPM + index; cnt++)
+                        for (int cnt = firstWindowMid - index + 1; cnt <= firstWindowMid + index; cnt++)
                         {
                             truePulseT1 += inertiaDataSet[cnt].dynoPulseT;
                             truePulseT2 += inertiaDataSet[cnt].dynoPulseT2;
@@ -864,7 +864,7 @@ namespace DataConnection
 
                         truePulseT1 = 0;
                         truePulseT2 = 0;
-                        for (int cnt = mydynoRPM2 - index + 1; cnt <= mydynoRPM2 + index; cnt++)
+                        for (int cnt = secondWindowMid - index + 1; cnt <= secondWindowMid + index; cnt++)
                         {
                             truePulseT1 += inertiaDataSet[cnt].dynoPulseT;
                             truePulseT2 += inertiaDataSet[cnt].dynoPulseT2;
@@ -881,24 +881,24 @@ namespace DataConnection
                         dOmegaDt = (avgDrumOmega - drumOmega) / deltaT;         //euler approx
                         dOmegaDt2 = (avgDrumOmega2 - drumOmega2) / deltaT2;         //euler approx
 
-                        wheelHPFactor = dOmegaDt * drumInertia * horsePowerCorrectionFactor;
+                        inertiaTorque = dOmegaDt * drumInertia * horsePowerCorrectionFactor;
                         // A zero pulse period in a window gives an infinite speed, and a zero
                         // deltaT gives NaN or infinity. Such a result adds no inertia torque.
-                        if (double.IsNaN(wheelHPFactor) || double.IsInfinity(wheelHPFactor)) wheelHPFactor = 0;
+                        if (double.IsNaN(inertiaTorque) || double.IsInfinity(inertiaTorque)) inertiaTorque = 0;
 
-                        wheelHPFactor2 = dOmegaDt2 * drumInertia * horsePowerCorrectionFactor;
-                        if (double.IsNaN(wheelHPFactor2) || double.IsInfinity(wheelHPFactor2)) wheelHPFactor2 = 0;
+                        inertiaTorque2 = dOmegaDt2 * drumInertia * horsePowerCorrectionFactor;
+                        if (double.IsNaN(inertiaTorque2) || double.IsInfinity(inertiaTorque2)) inertiaTorque2 = 0;
 
-                        if (Properties.Settings.Default.rpm1Function == "Load cell1+2 RPM") { wheelHPFactor2 = wheelHPFactor; }
-                        if (Properties.Settings.Default.rpm2Function == "Load cell1+2 RPM") { wheelHPFactor = wheelHPFactor2; }
+                        if (Properties.Settings.Default.rpm1Function == "Load cell1+2 RPM") { inertiaTorque2 = inertiaTorque; }
+                        if (Properties.Settings.Default.rpm2Function == "Load cell1+2 RPM") { inertiaTorque = inertiaTorque2; }
                         // Calc HP1 and Torque 1
-                        p.wheelTorque1 = p.wheelTorque1 + wheelHPFactor;
+                        p.wheelTorque1 = p.wheelTorque1 + inertiaTorque;
                         // 7120.90898 converts torque × RPM into horsepower, with torque in the
                         // units produced above.
-                        p.wheelHP1 = p.wheelHP1 + ((wheelHPFactor * p.roller1RPM) / 7120.90898);
+                        p.wheelHP1 = p.wheelHP1 + ((inertiaTorque * p.roller1RPM) / 7120.90898);
                         // Calc HP2 and Torque 2
-                        p.wheelTorque2 = p.wheelTorque2 + wheelHPFactor2;
-                        p.wheelHP2 = p.wheelHP2 + ((wheelHPFactor2 * p.roller2RPM) / 7120.90898);
+                        p.wheelTorque2 = p.wheelTorque2 + inertiaTorque2;
+                        p.wheelHP2 = p.wheelHP2 + ((inertiaTorque2 * p.roller2RPM) / 7120.90898);
 
                         // Dropping the oldest sample keeps the buffer at its length, so the loop
                         // runs once per added sample.

@@ -321,9 +321,9 @@ namespace DataConnection
             response = response.TrimStart('\n', '\r');
 
             // A positive reply repeats the request with mode + 0x40, so "010C" expects "410C".
-            String magicVar = "4" + commandString.Substring(1, 3);
+            String replyPrefix = "4" + commandString.Substring(1, 3);
             string resultString;
-            if (response.StartsWith(magicVar))
+            if (response.StartsWith(replyPrefix))
             {
                 String[] split = response.Split('\r');
                 // The data bytes are everything after those 4 characters up to the first CR, read
