@@ -231,7 +231,7 @@ namespace DataConnection
             if (attached)
                 sensorAndBrakeConfigWord |= BME280_ATTACHED;
             else
-                sensorAndBrakeConfigWord &= (short)~BME280_ATTACHED;
+                sensorAndBrakeConfigWord &= ~BME280_ATTACHED;
 
             // The setting is only written back when the bit actually changed.
             if(prevVal!=sensorAndBrakeConfigWord)
